@@ -1,0 +1,10 @@
+namespace meltaLor.DbCheck
+{
+    public enum ExitCodes
+    {
+        DatabaseInstalled = 1,
+        DatabaseNotInstalled = 2,
+
+        UnknownFailure = -1
+    }
+}

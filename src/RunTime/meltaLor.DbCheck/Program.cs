@@ -94,7 +94,7 @@ namespace meltaLor.DbCheck
                     }
                     
                     // Database was successfully connected to.
-                    Environment.ExitCode = 1;
+                    Environment.ExitCode = (int)ExitCodes.DatabaseInstalled;
                 }
                 catch (SqlException ex)
                 {
